@@ -149,8 +149,8 @@ if (string.IsNullOrWhiteSpace(remotePw))
                                 onProgress: _ => { },
                                 onRaw: _ => { },
                                 ct: ct,
-                                repoOverride: localRepo,
-                                tagPrefix: "Local",
+                                repositoryOverride: localRepo,
+                                repositoryDisplayName: "Local",
                                 tagSource: "scheduled");
 
                             if (!okLocal)
