@@ -187,8 +187,8 @@ namespace VeltaNor.ViewModels
 
             DailyTime = _cfg.DailyTime;
 
-            AlsoLocalCopy = _cfg.AlsoLocalCopy;
             LocalCopyPath = _cfg.LocalCopyPath;
+            AlsoLocalCopy = _cfg.AlsoLocalCopy;
 
             AddFolderCommand = new RelayCommand(_ =>
             {

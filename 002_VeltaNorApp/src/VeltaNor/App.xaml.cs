@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace VeltaNor
+{
+    public partial class App : Application
+    {
+    }
+}
