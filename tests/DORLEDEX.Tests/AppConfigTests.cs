@@ -20,6 +20,8 @@ namespace DORLEDEX.Tests
             cfg.Backend = "SFTP";
             cfg.RepoPath = "/srv/repo";
             Assert.Equal("sftp:bob@h:/srv/repo", cfg.GetResticRepository("ignored"));
+            cfg.RepoPath = "/{user}";
+            Assert.Equal("sftp:bob@h:/bob", cfg.GetResticRepository());
         }
     }
 }

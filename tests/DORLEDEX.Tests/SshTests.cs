@@ -36,6 +36,8 @@ namespace DORLEDEX.Tests
             Assert.Equal((true, "Login OK"), await auth.TestSftpPasswordAsync("127.0.0.1", port, user, password));
             Assert.Equal((false, "Authentication failed (username/password)."),
                 await auth.TestSftpPasswordAsync("127.0.0.1", port, user, password + "x"));
+            Assert.Equal((false, "Connection failed: Host key could not be verified."),
+                await auth.TestSftpPasswordAsync("127.0.0.2", port, user, password));
 
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();

@@ -18,7 +18,7 @@ namespace VeltaNor.Models
             if (backend == "sftp")
             {
                 // restic SFTP backend forwards to system ssh, so no need for separate SFTP password.
-                return $"sftp:{User}@{Host}:{RepoPath}";
+                return $"sftp:{User}@{Host}:{(RepoPath ?? "").Replace("{user}", User ?? "", StringComparison.OrdinalIgnoreCase)}";
             }
 
             var scheme = UseHttps ? "https" : "http";

@@ -1,5 +1,6 @@
 using Renci.SshNet;
 using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -32,6 +33,8 @@ namespace VeltaNor.Services
                             OperationTimeout = TimeSpan.FromSeconds(8),
                             KeepAliveInterval = TimeSpan.FromSeconds(3),
                         };
+                        // Trust only a host key that OpenSSH's known_hosts holds for this server, as ssh (and restic's sftp) does.
+                        sftp.HostKeyReceived += (_, e) => e.CanTrust = KnownHostKeys(host, port).Contains(Convert.ToBase64String(e.HostKey));
 
                         // Connect
                         sftp.Connect();
@@ -56,6 +59,23 @@ namespace VeltaNor.Services
             {
                 return (false, "Connection timeout. Check host/port/firewall/DNS.");
             }
+        }
+
+        /// <summary>The base64 keys that `ssh-keygen -F` finds in the user's known_hosts for host (and port).</summary>
+        private static string[] KnownHostKeys(string host, int port)
+        {
+            var psi = new ProcessStartInfo
+            {
+                FileName = "ssh-keygen",
+                ArgumentList = { "-F", port == 22 ? host : $"[{host}]:{port}" },
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                CreateNoWindow = true
+            };
+            using var p = Process.Start(psi)!;
+            var lines = p.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.TrimEntries);
+            p.WaitForExit();
+            return lines.Where(l => !l.StartsWith('#')).Select(l => l.Split(' ')).Where(f => f.Length >= 3).Select(f => f[2]).ToArray();
         }
     }
 }

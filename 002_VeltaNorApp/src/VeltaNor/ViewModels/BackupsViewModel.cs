@@ -260,11 +260,7 @@ namespace VeltaNor.ViewModels
             return m.Contains("failed to restore timestamp")
                 || m.Contains("error restoring creation time")
                 || m.Contains("error restoring file attributes")
-                || m.Contains("failed to restore file attributes")
-                || m.Contains("access is denied")
-                || m.Contains("permission denied")
-                || m.Contains("erişim engellendi")
-                || m.Contains("erişim reddedildi");
+                || m.Contains("failed to restore file attributes");
         }
 
         private static void Ui(Action a)

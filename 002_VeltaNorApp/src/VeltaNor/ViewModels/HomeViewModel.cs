@@ -326,6 +326,7 @@ namespace VeltaNor.ViewModels
                 _cfg = _cfgSvc.Load();
                 OnPropertyChanged(nameof(QuotaTotalText));
                 _quotaTotalBytes = 0;
+                _quotaUsedBytes = 0;
 
                 bool backendIsSftp = string.Equals((_cfg.Backend ?? "").Trim(), "sftp", StringComparison.OrdinalIgnoreCase);
                 string remotePw = _secSvc.LoadRemoteAuthPassword();
