@@ -145,7 +145,7 @@ namespace VeltaNor.ViewModels
                 });
             }, CancellationToken.None);
 
-            // 更宽容：只因为元数据/权限恢复失败导致“目录已生成但文件齐了”，也当作成功
+            // Lenient: when only restoring metadata failed (the folders and all files are there), count it as success
             if (!ok && IsRestoreMetadataWarning(msg))
             {
                 ok = true;
@@ -175,7 +175,7 @@ namespace VeltaNor.ViewModels
             var pw = _secSvc.LoadResticPassword();
             if (string.IsNullOrWhiteSpace(pw)) { StatusText = "Missing password. Please sign in again."; return; }
 
-            // SFTP 下不需要远端密码；但其他 backend 可能需要用户输入一次登录密码
+            // SFTP needs no server password; other backends need the login password entered once at Sign in
             var remotePw = _secSvc.LoadRemoteAuthPassword();
 
             using var dlg = new FolderBrowserDialog { Description = "Choose restore target folder" };
@@ -201,7 +201,7 @@ namespace VeltaNor.ViewModels
                 });
             }, CancellationToken.None);
 
-            // 更宽容：只因为元数据/权限恢复失败导致“目录已生成但文件齐了”，也当作成功
+            // Lenient: when only restoring metadata failed (the folders and all files are there), count it as success
             if (!okR && IsRestoreMetadataWarning(msgR))
             {
                 okR = true;
@@ -213,7 +213,7 @@ namespace VeltaNor.ViewModels
 
         private async Task DeleteSelected()
         {
-            // 支持多选删除：优先处理勾选项；若未勾选则删除当前选中项
+            // Several at once: the marked snapshots; if none is marked, the selected one
             var targets = Snapshots.Where(s => s.IsMarked).ToList();
             if (targets.Count == 0 && SelectedSnapshot != null)
                 targets.Add(SelectedSnapshot);
@@ -225,7 +225,7 @@ namespace VeltaNor.ViewModels
 
             var remotePw = _secSvc.LoadRemoteAuthPassword();
 
-            // SFTP 下不需要远端密码；但其他 backend 可能需要用户输入一次登录密码
+            // SFTP needs no server password; other backends need the login password entered once at Sign in
             var cfg = _cfgSvc.Load();
             var backend = (cfg.Backend ?? "").Trim();
             if (!string.Equals(backend, "sftp", StringComparison.OrdinalIgnoreCase) && string.IsNullOrWhiteSpace(remotePw))
@@ -256,7 +256,7 @@ namespace VeltaNor.ViewModels
             if (string.IsNullOrWhiteSpace(msg)) return false;
 
             var m = msg.ToLowerInvariant();
-            // restic 在恢复元数据时常见的报错片段
+            // restic's usual error fragments when restoring metadata fails
             return m.Contains("failed to restore timestamp")
                 || m.Contains("error restoring creation time")
                 || m.Contains("error restoring file attributes")
