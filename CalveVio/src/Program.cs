@@ -15,7 +15,6 @@ namespace CalveVio
         private readonly ConfigService _cfgSvc = new();
         private readonly SecretsService _secSvc = new();
         private readonly ResticService _restic = new();
-       
 
         private readonly SemaphoreSlim _runLock = new(1, 1);
 
@@ -78,25 +77,24 @@ namespace CalveVio
                 var remotePw = _secSvc.LoadRemoteAuthPassword();
 
                 if (string.IsNullOrWhiteSpace(encPw))
-{
-    LogService.Error("Scheduled run aborted: missing encryption password (secrets.json). User must log in once.");
-    state.LastRunDateLocal = today;
-    state.LastRunTimeLocal = nowHHmm;
-    state.LastResult = "FAIL: missing encryption password";
-    SaveState(state);
-    return;
-}
+                {
+                    LogService.Error("Scheduled run aborted: missing encryption password (secrets.json). User must log in once.");
+                    state.LastRunDateLocal = today;
+                    state.LastRunTimeLocal = nowHHmm;
+                    state.LastResult = "FAIL: missing encryption password";
+                    SaveState(state);
+                    return;
+                }
 
-if (string.IsNullOrWhiteSpace(remotePw))
-{
-    LogService.Error("Scheduled run aborted: missing server login password (secrets.json). User must log in once.");
-    state.LastRunDateLocal = today;
-    state.LastRunTimeLocal = nowHHmm;
-    state.LastResult = "FAIL: missing server login password";
-    SaveState(state);
-    return;
-}
-
+                if (string.IsNullOrWhiteSpace(remotePw))
+                {
+                    LogService.Error("Scheduled run aborted: missing server login password (secrets.json). User must log in once.");
+                    state.LastRunDateLocal = today;
+                    state.LastRunTimeLocal = nowHHmm;
+                    state.LastResult = "FAIL: missing server login password";
+                    SaveState(state);
+                    return;
+                }
 
                 if (!_restic.IsResticPresent())
                 {
@@ -180,7 +178,7 @@ if (string.IsNullOrWhiteSpace(remotePw))
             }
         }
 
-        private static string StatePath => Path.Combine(VeltaNor.Services.Paths.ProgramDataRoot, "state.json");
+        private static string StatePath => Path.Combine(Paths.ProgramDataRoot, "state.json");
 
         private sealed class State
         {
@@ -203,7 +201,7 @@ if (string.IsNullOrWhiteSpace(remotePw))
         {
             try
             {
-                Directory.CreateDirectory(VeltaNor.Services.Paths.ProgramDataRoot);
+                Directory.CreateDirectory(Paths.ProgramDataRoot);
                 File.WriteAllText(StatePath, JsonSerializer.Serialize(st, new JsonSerializerOptions { WriteIndented = true }));
             }
             catch { }
@@ -230,7 +228,7 @@ if (string.IsNullOrWhiteSpace(remotePw))
             }
             catch (Exception ex)
             {
-                VeltaNor.Services.LogService.Error("Agent fatal exception: " + ex);
+                LogService.Error("Agent fatal exception: " + ex);
                 return 1;
             }
         }

@@ -81,7 +81,7 @@ namespace VeltaNor.Models
         // Optional local copy
         public string LocalCopyPath { get; set; } = ""; // e.g. D:\DORLEDEX_Backups (we'll append DORLEDEX_LocalRepo)
         // Support links (optional)
-public string HelpKbUrl { get; set; } = "";
-public string HelpTicketUrl { get; set; } = "";
+        public string HelpKbUrl { get; set; } = "";
+        public string HelpTicketUrl { get; set; } = "";
     }
 }
